@@ -141,12 +141,12 @@ namespace FactionsWithBiome
                 // whichever source was used.
                 originalFactionBiomes[faction] = new List<BiomeDef>(factionBiomes[faction]);
 
-                // Same rule as for biomes: a non-empty cached list wins, otherwise the loader's
-                // list is used, or an empty list if it returns null.
+                // Same rule as for biomes: a non-empty cached list wins, otherwise a copy of the
+                // loader's list is used, or an empty list if it returns null.
                 if (CachedFactionTileMutators.TryGetValue(faction, out var cachedMutators) && cachedMutators != null && cachedMutators.Count > 0)
                     factionTileMutators[faction] = new List<TileMutatorDef>(cachedMutators);
                 else
-                    factionTileMutators[faction] = FactionBiomePresetLoader.GetAllowedTileMutators(faction) ?? new List<TileMutatorDef>();
+                    factionTileMutators[faction] = new List<TileMutatorDef>(FactionBiomePresetLoader.GetAllowedTileMutators(faction) ?? new List<TileMutatorDef>());
 
                 // A separate list instance, so removals in the right panel leave the snapshot
                 // unchanged.

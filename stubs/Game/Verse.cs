@@ -183,7 +183,7 @@ namespace Verse
     /// <summary>Writes objects in the shape the def loader reads back.</summary>
     public static class DirectXmlSaver
     {
-        public static XElement XElementFromObject(object obj, Type type) => Element(type.Name, obj);
+        public static XElement XElementFromObject(object obj, Type type) => Fields(new XElement(type.Name), obj);
 
         private static XElement Element(string name, object value)
         {
@@ -203,12 +203,19 @@ namespace Verse
                         if (item != null) element.Add(Element("li", item));
                     break;
                 default:
-                    foreach (var field in value.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
-                    {
-                        var fieldValue = field.GetValue(value);
-                        if (fieldValue != null) element.Add(Element(field.Name, fieldValue));
-                    }
+                    Fields(element, value);
                     break;
+            }
+            return element;
+        }
+
+        /// <summary>A child per public field that has a value.</summary>
+        private static XElement Fields(XElement element, object obj)
+        {
+            foreach (var field in obj.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                var fieldValue = field.GetValue(obj);
+                if (fieldValue != null) element.Add(Element(field.Name, fieldValue));
             }
             return element;
         }
