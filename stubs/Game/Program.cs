@@ -14,7 +14,7 @@ namespace StandIn
 {
     public static class Program
     {
-        public const int DefaultTileCount = 5000;
+        public const int DefaultTileCount = 20000;
 
         public static void Main(string[] args)
         {
