@@ -56,22 +56,23 @@ namespace StandIn
         }
 
         /// <summary>A type by full name from the game or a loaded mod.</summary>
-        public static Type FindType(string name) =>
-            modAssemblies.Values.Prepend(typeof(Def).Assembly).Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+        public static Type FindType(string name) => GameAndMods.Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+
+        private static IEnumerable<Assembly> GameAndMods => modAssemblies.Values.Prepend(typeof(Def).Assembly);
 
         private static IEnumerable<string> XmlFiles(string folder) =>
             Directory.Exists(folder) ? Directory.GetFiles(folder, "*.xml", SearchOption.AllDirectories).OrderBy(f => f) : Enumerable.Empty<string>();
 
         /// <summary>Reads every def file under the folders, then resolves the references by defName.</summary>
-        public static void LoadDefs(IEnumerable<string> folders)
+        private static void LoadDefs(IEnumerable<string> folders)
         {
+            var defTypes = GameAndMods.SelectMany(a => a.GetTypes()).Where(t => typeof(Def).IsAssignableFrom(t)).ToList();
             foreach (var file in folders.SelectMany(XmlFiles))
             {
                 foreach (var element in XDocument.Load(file).Root.Elements())
                 {
                     string typeName = element.Name.LocalName;
-                    Type type = modAssemblies.Values.Prepend(typeof(Def).Assembly).SelectMany(a => a.GetTypes())
-                        .FirstOrDefault(t => typeof(Def).IsAssignableFrom(t) && (t.Name == typeName || t.FullName == typeName));
+                    Type type = defTypes.FirstOrDefault(t => t.Name == typeName || t.FullName == typeName);
                     if (type == null)
                     {
                         Log.Error($"Could not find a def type named {typeName} in {file}");
