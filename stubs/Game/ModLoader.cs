@@ -38,7 +38,7 @@ namespace StandIn
                 foreach (var file in XmlFiles(Path.Combine(root, "Languages", "English", "Keyed")))
                     foreach (var entry in XDocument.Load(file).Root.Elements())
                         Translator.Keyed[entry.Name.LocalName] = entry.Value;
-                foreach (var dll in Directory.Exists(Path.Combine(root, "Assemblies")) ? Directory.GetFiles(Path.Combine(root, "Assemblies"), "*.dll") : new string[0])
+                foreach (var dll in Files(Path.Combine(root, "Assemblies"), "*.dll"))
                 {
                     string name = AssemblyName.GetAssemblyName(dll).Name;
                     if (modAssemblies.ContainsKey(name)) continue;
@@ -60,8 +60,10 @@ namespace StandIn
 
         private static IEnumerable<Assembly> GameAndMods => modAssemblies.Values.Prepend(typeof(Def).Assembly);
 
-        private static IEnumerable<string> XmlFiles(string folder) =>
-            Directory.Exists(folder) ? Directory.GetFiles(folder, "*.xml", SearchOption.AllDirectories).OrderBy(f => f) : Enumerable.Empty<string>();
+        private static IEnumerable<string> XmlFiles(string folder) => Files(folder, "*.xml", SearchOption.AllDirectories);
+
+        private static IEnumerable<string> Files(string folder, string pattern, SearchOption option = SearchOption.TopDirectoryOnly) =>
+            Directory.Exists(folder) ? Directory.GetFiles(folder, pattern, option).OrderBy(f => f) : Enumerable.Empty<string>();
 
         /// <summary>Reads every def file under the folders, then resolves the references by defName.</summary>
         private static void LoadDefs(IEnumerable<string> folders)
