@@ -42,6 +42,15 @@ namespace Tests
             Assert.All(layer.Tiles.Where(t => !t.PrimaryBiome.allowPollution), t => Assert.Equal(0f, PollutionPredictor.GetPredictedPollution(t.tile, layer, "smog", 0.5f)));
             Assert.NotEqual(polluted, eligible.Select(t => PollutionPredictor.GetPredictedPollution(t.tile, layer, "haze", 0.5f)));
             Assert.All(layer.Tiles, t => Assert.Equal(t.PrimaryBiome.pollutionOffset, PollutionPredictor.GetPredictedPollution(t.tile, layer, "smog", 0f)));
+
+            Run("world smog 0 2000");
+            var small = Find.WorldGrid.Surface;
+            Assert.All(small.Tiles, t => Assert.Equal(t.PrimaryBiome.pollutionOffset, PollutionPredictor.GetPredictedPollution(t.tile, small, "smog", 0f)));
+
+            // Biomes without a pollution range from the dialog or a preset allow any pollution.
+            Dialog_SettingForFactionBiome.CachedFactionBiomes[Faction("PirateBand")] = new List<BiomeDef> { Biome("Tundra") };
+            Run("world smog 1");
+            Assert.All(Bases("PirateBand"), b => Assert.Equal(Biome("Tundra"), TileOf(b).PrimaryBiome));
         }
 
         [Fact]
@@ -51,7 +60,7 @@ namespace Tests
             Assert.Contains(Mutator("Caves"), TileOf(Bases("OutlanderTown").Last()).Mutators);
 
             Run("settle TribeCamp");
-            var candidates = FactionBiomeTileCache.CachedCandidates[(Faction("TribeCamp"), false)];
+            var candidates = FactionBiomeTileCache.CachedCandidates[(Faction("TribeCamp"), false, Find.WorldGrid.Surface, null)];
             for (int i = 0; i < 4; i++)
             {
                 var before = candidates.ToList();
@@ -60,6 +69,11 @@ namespace Tests
                 Assert.Equal(before.Count(t => t == picked) - 1, candidates.Count(t => t == picked));
             }
             Assert.All(Bases("TribeCamp"), b => Assert.True(GenTemperature.MinTemperatureAtTile(b.Tile) > -30f));
+
+            // A call with another validator gets its own candidates.
+            int only = candidates.First(t => !Find.WorldObjects.AllWorldObjects.Any(o => o.Tile.tileId == t));
+            var tribe = Find.FactionManager.AllFactions.First(f => f.def == Faction("TribeCamp"));
+            Assert.Equal(only, TileFinder.RandomSettlementTileFor(Find.WorldGrid.Surface, tribe, false, t => t.tileId == only).tileId);
         }
 
         [Fact]
@@ -86,7 +100,7 @@ namespace Tests
         [Fact]
         public void TheTileCacheIsEmptiedBeforeWorldGenerationAndOnANewGame()
         {
-            var key = (Faction("PirateBand"), true);
+            var key = (Faction("PirateBand"), true, (PlanetLayer)null, (Predicate<PlanetTile>)null);
             FactionBiomeTileCache.CachedCandidates[key] = new List<int> { 1 };
             Run("world clear 0 2000");
             Assert.False(FactionBiomeTileCache.CachedCandidates.ContainsKey(key));

@@ -419,13 +419,17 @@ namespace FactionsWithBiome
             float btnY = rect.height - 40f;
             Rect rejectRect = new Rect(rect.width / 2f - btnWidth - 10f, btnY, btnWidth, 30f);
             Rect acceptRect = new Rect(rect.width / 2f + 10f, btnY, btnWidth, 30f);
-            // Restores each listed faction's biome list from the constructor's snapshot and closes
-            // without writing to the static caches.
+            // Restores each listed faction's biomes, mutators and pollution range from the
+            // constructor's snapshots and closes without writing to the static caches.
             if (Widgets.ButtonText(rejectRect, "MF.RejectBiome".Translate()))
             {
                 // revert to original selections
                 foreach (var faction in factions)
+                {
                     factionBiomes[faction] = new List<BiomeDef>(originalFactionBiomes[faction]);
+                    factionTileMutators[faction] = new List<TileMutatorDef>(originalFactionTileMutators[faction]);
+                    factionPollutionRange[faction] = originalFactionPollution[faction];
+                }
                 Close();
             }
 

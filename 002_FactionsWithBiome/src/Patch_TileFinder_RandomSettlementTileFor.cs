@@ -1,11 +1,11 @@
 /*
  * Replaces the game's settlement tile choice for factions that have allowed biomes, after the
  * original method has run. Allowed biomes, mutators and pollution range come first from the
- * settings dialog's caches and otherwise from the preset loader. A candidate list per faction def
- * and auto-choosable flag is built once by scanning all tiles through base, biome, validator and
- * pollution checks, with fallback tiles added when nothing passes or a crowded tile is met, and is
- * stored in the shared tile cache. Each call then draws one candidate weighted by biome,
- * temperature and mutators, and removes it from the cached list.
+ * settings dialog's caches and otherwise from the preset loader. A candidate list per faction def,
+ * auto-choosable flag, layer and validator is built once by scanning all tiles through base, biome,
+ * validator and pollution checks, with fallback tiles added when nothing passes or a crowded tile
+ * is met, and is stored in the shared tile cache. Each call then draws one candidate weighted by
+ * biome, temperature and mutators, and removes it from the cached list.
  */
 using System;
 using System.Collections.Generic;
@@ -50,6 +50,12 @@ namespace FactionsWithBiome
                 {
                     allowedPollution = presetPollution.Value;
                 }
+                else
+                {
+                    // The failed TryGetValue has set the range to 0–0, so the full range is set
+                    // again.
+                    allowedPollution = new FloatRange(0f, 1f);
+                }
             }
             if (!Dialog_SettingForFactionBiome.CachedFactionBiomes.TryGetValue(faction.def, out allowedBiomes))
             {
@@ -61,9 +67,9 @@ namespace FactionsWithBiome
             if (allowedBiomes == null || allowedBiomes.Count == 0)
                 return;
 
-            // Calls with the same faction def and flag share one list, so two factions of the same
-            // def draw from it. The list lives until the tile cache is cleared.
-            var cacheKey = (faction.def, mustBeAutoChoosable);
+            // Calls with the same faction def, flag, layer and validator share one list, so two
+            // factions of the same def draw from it. The list lives until the tile cache is cleared.
+            var cacheKey = (faction.def, mustBeAutoChoosable, layer, extraValidator);
 
             if (!FactionBiomeTileCache.CachedCandidates.TryGetValue(cacheKey, out var candidates))
             {

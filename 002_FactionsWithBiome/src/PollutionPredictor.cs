@@ -1,6 +1,6 @@
 /*
  * Predicts per-tile pollution for a planet layer and keeps the results in static fields until the
- * seed or global pollution level changes. Every call goes through GetPredictedPollution, which
+ * layer, seed or global pollution level changes. Every call goes through GetPredictedPollution, which
  * rebuilds the whole cache via RecalculateAll on any change. Biome offsets set a baseline for each
  * tile. The highest-noise share of pollution-allowing tiles is then overwritten with noise-based
  * values.
@@ -15,6 +15,7 @@ namespace FactionsWithBiome
     public static class PollutionPredictor
     {
         private static Dictionary<int, float> pollutionCache = [];
+        private static PlanetLayer cachedLayer = null;
         private static string cachedSeed = null;
         /// <summary>
         /// Starts at -1 so that the first call with any non-null seed triggers a rebuild.
@@ -23,7 +24,7 @@ namespace FactionsWithBiome
 
         public static float GetPredictedPollution(int tileId, PlanetLayer layer, string seed, float globalPollution)
         {
-            if (cachedSeed != seed || cachedGlobalPollution != globalPollution)
+            if (cachedLayer != layer || cachedSeed != seed || cachedGlobalPollution != globalPollution)
             {
                 RecalculateAll(layer, seed, globalPollution);
             }
@@ -35,6 +36,7 @@ namespace FactionsWithBiome
         private static void RecalculateAll(PlanetLayer layer, string seed, float globalPollution)
         {
             pollutionCache.Clear();
+            cachedLayer = layer;
             cachedSeed = seed;
             cachedGlobalPollution = globalPollution;
 
