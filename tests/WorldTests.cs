@@ -58,6 +58,7 @@ namespace Tests
         {
             Run("world mutators 0", "settle OutlanderTown");
             Assert.Contains(Mutator("Caves"), TileOf(Bases("OutlanderTown").Last()).Mutators);
+            Assert.DoesNotContain(Bases("OutlanderTown").Last().Tile.tileId, FactionBiomeTileCache.CachedCandidates[(Faction("OutlanderTown"), false, Find.WorldGrid.Surface, null)]);
 
             Run("settle TribeCamp");
             var candidates = FactionBiomeTileCache.CachedCandidates[(Faction("TribeCamp"), false, Find.WorldGrid.Surface, null)];
@@ -66,7 +67,8 @@ namespace Tests
                 var before = candidates.ToList();
                 Run("settle TribeCamp");
                 int picked = Bases("TribeCamp").Last().Tile.tileId;
-                Assert.Equal(before.Count(t => t == picked) - 1, candidates.Count(t => t == picked));
+                Assert.Contains(picked, before);
+                Assert.DoesNotContain(picked, candidates);
             }
             Assert.All(Bases("TribeCamp"), b => Assert.True(GenTemperature.MinTemperatureAtTile(b.Tile) > -30f));
 

@@ -300,9 +300,8 @@ namespace FactionsWithBiome
                 // Remove chosen candidate by index (no reference equality needed)
                 if (FactionBiomeTileCache.CachedCandidates.TryGetValue(cacheKey, out var cachedList))
                 {
-                    // List<int>.Remove drops only the first matching value, so a mutator tile
-                    // listed twice can be drawn once more.
-                    cachedList.Remove(chosenIndex); // works since we store ints
+                    // Every entry of the value goes, as a mutator tile is listed twice.
+                    cachedList.RemoveAll(t => t == chosenIndex); // works since we store ints
                 }
             }
         }
