@@ -45,17 +45,9 @@ namespace FactionsWithBiome
             }
             if (!Dialog_SettingForFactionBiome.CachedFactionPollution.TryGetValue(faction.def, out allowedPollution))
             {
-                var presetPollution = FactionBiomePresetLoader.GetAllowedPollutionRange(faction.def);
-                if (presetPollution.HasValue)
-                {
-                    allowedPollution = presetPollution.Value;
-                }
-                else
-                {
-                    // The failed TryGetValue has set the range to 0–0, so the full range is set
-                    // again.
-                    allowedPollution = new FloatRange(0f, 1f);
-                }
+                // The failed TryGetValue has set the range to 0–0, so a missing preset range
+                // becomes the full 0–1 span, as in the dialog.
+                allowedPollution = FactionBiomePresetLoader.GetAllowedPollutionRange(faction.def) ?? new FloatRange(0f, 1f);
             }
             if (!Dialog_SettingForFactionBiome.CachedFactionBiomes.TryGetValue(faction.def, out allowedBiomes))
             {

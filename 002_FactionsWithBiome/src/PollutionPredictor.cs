@@ -1,9 +1,9 @@
 /*
  * Predicts per-tile pollution for a planet layer and keeps the results in static fields until the
- * layer, seed or global pollution level changes. Every call goes through GetPredictedPollution, which
- * rebuilds the whole cache via RecalculateAll on any change. Biome offsets set a baseline for each
- * tile. The highest-noise share of pollution-allowing tiles is then overwritten with noise-based
- * values.
+ * layer, seed or global pollution level changes. Every call goes through GetPredictedPollution,
+ * which rebuilds the whole cache via RecalculateAll on any change. Biome offsets set a baseline for
+ * each tile. The highest-noise share of pollution-allowing tiles is then overwritten with
+ * noise-based values.
  */
 using System.Collections.Generic;
 using RimWorld.Planet;
