@@ -348,11 +348,11 @@ namespace FactionsWithBiome
                 }
 
                 // “Add Biome” button just below the list
-                Rect addBImeBtn = new Rect(0, yBiome + 4f, colW - 4f, 30f);
+                Rect addBiomeBtn = new Rect(0, yBiome + 4f, colW - 4f, 30f);
                 // The menu offers only biomes that are implemented and allow base building.
                 // Options are built when the button is clicked, and each callback runs later when
                 // an entry is picked.
-                if (Widgets.ButtonText(addBImeBtn, "MF.AddBiome".Translate()))
+                if (Widgets.ButtonText(addBiomeBtn, "MF.AddBiome".Translate()))
                 {
                     var opts = new List<FloatMenuOption>();
                     foreach (var bd in DefDatabase<BiomeDef>.AllDefs)

@@ -12,7 +12,7 @@ namespace FactionsWithBiome
 {
     public static class FactionBiomeTileCache
     {
-        public static Dictionary<(FactionDef faction, bool mustAutoChoosable, PlanetLayer layer, Predicate<PlanetTile> extraValidator), List<int>> CachedCandidates
+        public static Dictionary<(FactionDef faction, bool mustBeAutoChoosable, PlanetLayer layer, Predicate<PlanetTile> extraValidator), List<int>> CachedCandidates
             = new Dictionary<(FactionDef, bool, PlanetLayer, Predicate<PlanetTile>), List<int>>();
 
         public static void Clear()

@@ -76,11 +76,11 @@ namespace FactionsWithBiome
                         .Select(o => o.Tile.tileId)
                 );
 
-                bool anyPollutionFiltered = false;
+                bool anyTilePassed = false;
                 bool anyUnsafeSpacing = false;
-                // This value is used as a count: three or more settlements within safeRadius tiles
-                // of a passing tile mark the area as crowded.
-                int minSettleDistance = 3;
+                // Three or more settlements within safeRadius tiles of a passing tile mark the area
+                // as crowded.
+                int crowdedSettlementCount = 3;
                 float safeRadius = 10f;
 
                 for (int i = 0; i < layer.TilesCount; i++)
@@ -132,7 +132,7 @@ namespace FactionsWithBiome
 
                     // Set by every tile that passes all filters, so it stays false only when none
                     // passes, which triggers the fallback.
-                    anyPollutionFiltered = true;
+                    anyTilePassed = true;
 
                     // Always add as fallback
                     candidates.Add(i);
@@ -140,23 +140,23 @@ namespace FactionsWithBiome
 
 
                     // Count settlements near this tile
-                    int recentCount = 0;
+                    int nearbySettlementCount = 0;
                     // Counts every settlement within safeRadius of this tile. At three or more the
                     // scan stops, keeping the candidates found so far, and the fallback tiles are
                     // added to them.
-                    foreach (var so in Find.WorldObjects.AllWorldObjects.OfType<MapParent>().Where(o => o.def == WorldObjectDefOf.Settlement))
+                    foreach (var settlement in Find.WorldObjects.AllWorldObjects.OfType<MapParent>().Where(o => o.def == WorldObjectDefOf.Settlement))
                     {
-                        float dist = Find.WorldGrid.ApproxDistanceInTiles(tile.tile, so.Tile);
-                        if (dist <= safeRadius) recentCount++;
+                        float dist = Find.WorldGrid.ApproxDistanceInTiles(tile.tile, settlement.Tile);
+                        if (dist <= safeRadius) nearbySettlementCount++;
                     }
-                    if (recentCount >= minSettleDistance)
+                    if (nearbySettlementCount >= crowdedSettlementCount)
                     {
                         anyUnsafeSpacing = true;
                         break;
                     }
                 }
 
-                if (!anyPollutionFiltered || anyUnsafeSpacing)
+                if (!anyTilePassed || anyUnsafeSpacing)
                 {
                     Log.Warning($"[FactionsWithBiome] No suitable allowedBiome tiles for {faction.def.defName}. Using fallback around existing settlements...");
 
