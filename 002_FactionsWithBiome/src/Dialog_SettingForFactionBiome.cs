@@ -265,16 +265,11 @@ namespace FactionsWithBiome
                     factionBiomes[faction] = new List<BiomeDef>(clipboardBiomes);
                     factionTileMutators[faction] = new List<TileMutatorDef>(clipboardMutators);
                     factionPollutionRange[faction] = clipboardPollution.Value;
-                    if (selectedFaction == faction)
-                        selectedFaction = faction;
                 }
                 // 只粘贴生物群系
                 if (Widgets.ButtonText(pasteButtonRect, "Paste") && clipboardBiomes != null)
                 {
                     factionBiomes[faction] = new List<BiomeDef>(clipboardBiomes);
-
-                    if (selectedFaction == faction)
-                        selectedFaction = faction;
                 }
 
                 // Advances by the same 34 px per row used for the scroll height.
@@ -358,13 +353,12 @@ namespace FactionsWithBiome
                     foreach (var bd in DefDatabase<BiomeDef>.AllDefs)
                     {
                         if (!bd.implemented || !bd.canBuildBase) continue;
-                        var localBiome = bd;
                         opts.Add(new FloatMenuOption(bd.LabelCap, () =>
                         {
                             // The Contains check stops a biome from being added twice when the
                             // same option is picked again.
-                            if (!biomes.Contains(localBiome))
-                                biomes.Add(localBiome);
+                            if (!biomes.Contains(bd))
+                                biomes.Add(bd);
                         }));
                     }
                     // An empty option list gives a rejection message instead of an empty menu.
@@ -397,12 +391,11 @@ namespace FactionsWithBiome
                     // Unlike biomes, every TileMutatorDef is offered, with no filter.
                     foreach (var md in DefDatabase<TileMutatorDef>.AllDefs)
                     {
-                        var localMutator = md;
                         opts.Add(new FloatMenuOption(md.LabelCap, () =>
                         {
                             // Same duplicate guard as the biome menu.
-                            if (!mutators.Contains(localMutator))
-                                mutators.Add(localMutator);
+                            if (!mutators.Contains(md))
+                                mutators.Add(md);
                         }));
                     }
                     if (opts.Count > 0)
@@ -458,15 +451,14 @@ namespace FactionsWithBiome
                 var opts = new List<FloatMenuOption>();
                 foreach (var preset in DefDatabase<FactionBiomePreset>.AllDefsListForReading)
                 {
-                    var localPreset = preset;
-                    opts.Add(new FloatMenuOption(localPreset.label, () =>
+                    opts.Add(new FloatMenuOption(preset.label, () =>
                     {
                         // Only factions named in the preset are overwritten, and all other
                         // factions keep their current selections. The snapshots are not touched.
-                        if (localPreset.factionBiomes != null)
+                        if (preset.factionBiomes != null)
                         {
                             // 对每条 entry
-                            foreach (var entry in localPreset.factionBiomes)
+                            foreach (var entry in preset.factionBiomes)
                             {
                                 // GetNamedSilentFail returns null for an unknown defName instead
                                 // of logging an error, so entries for factions that are not loaded
@@ -498,8 +490,8 @@ namespace FactionsWithBiome
                         }
 
                         // The name updates even when the preset has no entries.
-                        currentPresetName = localPreset.label;
-                        Messages.Message($"Loaded preset '{localPreset.label}'", MessageTypeDefOf.TaskCompletion, true);
+                        currentPresetName = preset.label;
+                        Messages.Message($"Loaded preset '{preset.label}'", MessageTypeDefOf.TaskCompletion, true);
                     }));
 
                 }
@@ -609,7 +601,7 @@ namespace FactionsWithBiome
                         ? factionTileMutators[faction].Where(t => t != null).ToList()
                         : new List<TileMutatorDef>(),
                     pollutionTolerance = factionPollutionRange.ContainsKey(faction)
-                                            ? (FloatRange?)factionPollutionRange[faction]
+                                            ? factionPollutionRange[faction]
                                             : null
                 };
                 // A faction with neither biomes nor mutators is dropped even if it has a custom

@@ -89,7 +89,7 @@ namespace FactionsWithBiome
                     if (tile == null) continue;
 
                     // Skip occupied tiles
-                    if (occupiedTiles.Contains((int)tile.tile)) continue;
+                    if (occupiedTiles.Contains(tile.tile)) continue;
 
                     // Skip ocean & impassable
                     if (tile.PrimaryBiome == null) continue;
@@ -110,7 +110,7 @@ namespace FactionsWithBiome
                     // The pollution value comes from PollutionPredictor, using the tile id, layer,
                     // world seed string and world pollution setting. It is then tested against the
                     // allowed range.
-                    float tilePollution = PollutionPredictor.GetPredictedPollution((int)tile.tile, layer, Find.World.info.seedString, Find.World.info.pollution);
+                    float tilePollution = PollutionPredictor.GetPredictedPollution(tile.tile, layer, Find.World.info.seedString, Find.World.info.pollution);
                     if (!allowedPollution.Includes(tilePollution))
                     {
                         Log.Message($"[FactionsWithBiomePatch] Skipped tile {tile.tile} predicted pollution {tilePollution}");
@@ -175,11 +175,11 @@ namespace FactionsWithBiome
                         {
                             Tile tile = layer[i];
                             if (tile == null) continue;
-                            if (occupiedTiles.Contains((int)tile.tile)) continue;
+                            if (occupiedTiles.Contains(tile.tile)) continue;
                             if (!tile.PrimaryBiome.canBuildBase || !tile.PrimaryBiome.implemented || tile.hilliness == Hilliness.Impassable) continue;
                             if (mustBeAutoChoosable && !tile.PrimaryBiome.canAutoChoose) continue;
                             if (extraValidator != null && !extraValidator(tile.tile)) continue;
-                            candidates.Add((int)tile.tile);
+                            candidates.Add(tile.tile);
                         }
                     }
                     else
@@ -208,7 +208,7 @@ namespace FactionsWithBiome
                         {
                             Tile tile = layer[i];
                             if (tile == null) continue;
-                            if (occupiedTiles.Contains((int)tile.tile)) continue;
+                            if (occupiedTiles.Contains(tile.tile)) continue;
                             if (!tile.PrimaryBiome.canBuildBase || !tile.PrimaryBiome.implemented || tile.hilliness == Hilliness.Impassable) continue;
                             if (mustBeAutoChoosable && !tile.PrimaryBiome.canAutoChoose) continue;
                             if (extraValidator != null && !extraValidator(tile.tile)) continue;
@@ -218,7 +218,7 @@ namespace FactionsWithBiome
                             // 15 tiles away does not.
                             float dist = Find.WorldGrid.ApproxDistanceInTiles(referenceTile, tile.tile);
                             if (dist <= minSafeDist)
-                                candidates.Add((int)tile.tile);
+                                candidates.Add(tile.tile);
                         }
                     }
 
@@ -231,11 +231,11 @@ namespace FactionsWithBiome
                         {
                             Tile tile = layer[i];
                             if (tile == null) continue;
-                            if (occupiedTiles.Contains((int)tile.tile)) continue;
+                            if (occupiedTiles.Contains(tile.tile)) continue;
                             if (!tile.PrimaryBiome.canBuildBase || !tile.PrimaryBiome.implemented || tile.hilliness == Hilliness.Impassable) continue;
                             if (mustBeAutoChoosable && !tile.PrimaryBiome.canAutoChoose) continue;
                             if (extraValidator != null && !extraValidator(tile.tile)) continue;
-                            candidates.Add((int)tile.tile);
+                            candidates.Add(tile.tile);
                         }
                     }
                 }
